@@ -64,7 +64,7 @@ internal static class Updater
     }
 
     /// <summary>Check, and if something newer is there, ask before spending anyone's time.</summary>
-    public static async Task CheckAsync(Window? owner, bool announceNoUpdate)
+    public static async Task CheckAsync(Window? owner, bool notifyIfCurrent)
     {
         Manifest? m;
         try
@@ -74,7 +74,7 @@ internal static class Updater
         }
         catch (Exception ex)
         {
-            if (announceNoUpdate)
+            if (notifyIfCurrent)
                 MessageBox.Show(owner, "Couldn't check for updates — the site could not be reached.\n\n" + ex.Message,
                     "VelnoRel", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
@@ -82,7 +82,7 @@ internal static class Updater
 
         if (m is null || !m.released || string.IsNullOrWhiteSpace(m.version) || string.IsNullOrWhiteSpace(m.url))
         {
-            if (announceNoUpdate)
+            if (notifyIfCurrent)
                 MessageBox.Show(owner, "No update is being offered right now.",
                     "VelnoRel", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
@@ -92,14 +92,18 @@ internal static class Updater
         // never trigger an install.
         if (!Version.TryParse(m.version, out var latest) || latest <= Current)
         {
-            if (announceNoUpdate)
+            if (notifyIfCurrent)
                 MessageBox.Show(owner, $"VelnoRel {Current.ToString(3)} is up to date.",
                     "VelnoRel", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 
         if (!UpdatePrompt.Ask(owner, "VelnoRel", latest.ToString(3), m.notes))
+        {
+            // "Later" leaves the bar's "Restart to update" chip, whose click asks again.
+            (owner as MainWindow)?.RedBar.ShowUpdateReady(true);
             return;
+        }
 
         try
         {
