@@ -4,6 +4,7 @@ using System.Linq;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Threading.Tasks;
 
 namespace NorneVel
 {
@@ -105,6 +106,48 @@ namespace NorneVel
             + "  } catch (e) { __post({ ok: false, status: 0, error: String(e) }); }"
             + "  return 'sent';"
             + "})()";
+
+        /// <summary>
+        /// One call's reply, put back together from the messages its script posts: 'started',
+        /// then the header {ok, status, error, chunks}, then that many {chunk, data}. Done
+        /// completes once the header and every chunk are in.
+        /// </summary>
+        public sealed class Reply
+        {
+            private readonly Dictionary<int, string> _chunks = new Dictionary<int, string>();
+            private readonly TaskCompletionSource _done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            private bool _header;
+
+            public bool Ok { get; private set; }
+            public int Status { get; private set; }
+            public string? Error { get; private set; }
+            public int Chunks { get; private set; }
+            public Task Done => _done.Task;
+
+            /// <summary>The chunks joined in index order; "" for none.</summary>
+            public string Body => string.Concat(Enumerable.Range(0, Chunks).Select(i => _chunks.TryGetValue(i, out var c) ? c : ""));
+
+            /// <summary>Takes one posted message and returns whether the reply is complete.</summary>
+            public bool Add(JsonElement message)
+            {
+                if (message.TryGetProperty("chunk", out var index))
+                {
+                    _chunks[index.GetInt32()] = message.TryGetProperty("data", out var d) ? d.GetString() ?? "" : "";
+                }
+                else if (message.TryGetProperty("chunks", out var n))
+                {
+                    _header = true;
+                    Chunks = n.GetInt32();
+                    Ok = message.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True;
+                    Status = message.TryGetProperty("status", out var st) && st.ValueKind == JsonValueKind.Number ? st.GetInt32() : 0;
+                    Error = message.TryGetProperty("error", out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
+                }
+                // 'started' only says the script ran; it carries nothing to keep.
+                var complete = _header && Enumerable.Range(0, Chunks).All(_chunks.ContainsKey);
+                if (complete) _done.TrySetResult();
+                return complete;
+            }
+        }
 
         // --- Drive -----------------------------------------------------------
 
