@@ -31,6 +31,7 @@ public partial class ImageStudioWindow : Window
     {
         InitializeComponent();
         _core = core;
+        _core.WebMessageReceived += OnWebMessage;
 
         WindowPlacement.Restore(this, _state.Window);
         PanelColumn.Width = new GridLength(_state.PanelWidth);
@@ -38,7 +39,6 @@ public partial class ImageStudioWindow : Window
         Tabs.SelectedItem = Tabs.Items.OfType<TabItem>().FirstOrDefault(t => (string)t.Tag == _state.Tab) ?? Tabs.Items[0];
 
         SourceInitialized += (_, _) => Dwm.ApplyDarkTitleBar(this);
-        _core.WebMessageReceived += OnWebMessage;
         Loaded += async (_, _) => await ReadHeroesAsync();
         Closing += (_, _) =>
         {
