@@ -28,10 +28,10 @@ public static class SelfInstall
         if (string.IsNullOrEmpty(self)) return true;
         var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", appName);
         var target = Path.Combine(dir, exeName);
-        Directory.CreateDirectory(dir);
         // A failed copy leaves the installed build as it was; it is still relaunched below.
         try
         {
+            Directory.CreateDirectory(dir);
             if (!string.Equals(Path.GetFullPath(self), Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase))
                 File.Copy(self, target, overwrite: true);
         }
