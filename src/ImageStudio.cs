@@ -5,6 +5,7 @@ using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
+using Microsoft.Web.WebView2.Core;
 
 namespace NorneVel
 {
@@ -147,6 +148,34 @@ namespace NorneVel
                 if (complete) _done.TrySetResult();
                 return complete;
             }
+        }
+
+        /// <summary>
+        /// Runs one script, built by <paramref name="script"/> around a fresh id, and waits for its
+        /// reply. Only string messages whose studio is that id are fed into the Reply, and the
+        /// listener goes once the reply is whole or the script could not be run.
+        /// </summary>
+        public static async Task<Reply> CallAsync(CoreWebView2 core, Func<string, string> script)
+        {
+            var id = Guid.NewGuid().ToString("N");
+            var reply = new Reply();
+            void OnMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
+            {
+                try
+                {
+                    using var doc = JsonDocument.Parse(e.TryGetWebMessageAsString());
+                    if (doc.RootElement.TryGetProperty("studio", out var s) && s.GetString() == id) reply.Add(doc.RootElement);
+                }
+                catch { /* the main window's own messages and non-strings are not for this call */ }
+            }
+            core.WebMessageReceived += OnMessage;
+            try
+            {
+                await core.ExecuteScriptAsync(script(id));
+                await reply.Done;
+            }
+            finally { core.WebMessageReceived -= OnMessage; }
+            return reply;
         }
 
         // --- Drive -----------------------------------------------------------

@@ -21,7 +21,6 @@ public partial class ImageStudioWindow : Window
 
     private readonly CoreWebView2 _core;
     private readonly StudioState _state = StudioState.Load();
-    private readonly Dictionary<string, ImageStudio.Reply> _pending = new();
     private readonly List<string> _picked = new();
     private List<ImageStudio.Album> _albums = new();
     private List<StudioPersonas.Persona> _roster = new();
@@ -31,7 +30,6 @@ public partial class ImageStudioWindow : Window
     {
         InitializeComponent();
         _core = core;
-        _core.WebMessageReceived += OnWebMessage;
 
         WindowPlacement.Restore(this, _state.Window);
         PanelColumn.Width = new GridLength(_state.PanelWidth);
@@ -45,42 +43,25 @@ public partial class ImageStudioWindow : Window
             _state.CaptureFrom(this, Details.ActualWidth, LogBox.ActualHeight, SelectedTab);
             _state.Save();
         };
-        Closed += (_, _) => _core.WebMessageReceived -= OnWebMessage;
     }
 
     private string SelectedTab => (Tabs.SelectedItem as TabItem)?.Tag as string ?? "hero";
 
     // ---- Talking to the site ------------------------------------------------
 
-    private void OnWebMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
-    {
-        try
-        {
-            // Only string messages carrying the id of a call in flight are ours.
-            using var doc = JsonDocument.Parse(e.TryGetWebMessageAsString());
-            if (!doc.RootElement.TryGetProperty("studio", out var id) || id.GetString() is not { } key) return;
-            if (_pending.TryGetValue(key, out var reply) && reply.Add(doc.RootElement)) _pending.Remove(key);
-        }
-        catch { /* the main window's own messages and non-strings are not for the studio */ }
-    }
-
     /// <summary>One call to the site; null (after a log line) when it fails or can't be read.</summary>
     private async Task<T?> CallAsync<T>(string path, string? bodyJson = null) where T : class
     {
-        var id = Guid.NewGuid().ToString("N");
         var method = bodyJson == null ? "GET" : "POST";
-        var reply = new ImageStudio.Reply();
-        _pending[id] = reply;
+        ImageStudio.Reply reply;
         try
         {
-            await _core.ExecuteScriptAsync(bodyJson == null
+            reply = await ImageStudio.CallAsync(_core, id => bodyJson == null
                 ? ImageStudio.FetchScript(path, id)
                 : ImageStudio.PostScript(path, bodyJson, id));
-            await reply.Done;
         }
         catch (Exception ex)
         {
-            _pending.Remove(id);
             Log($"{method} {path}: {ex.Message}");
             return null;
         }

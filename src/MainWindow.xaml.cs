@@ -355,26 +355,11 @@ public partial class MainWindow : Window
         {
             // The fetch is relative to the page now loaded, so it goes to that page's origin.
             // Without a stored token it is sent with no Authorization header. A failed request or
-            // a non-2xx status yields null.
-            var page = await core.ExecuteScriptAsync(
-                "(async () => {"
-                + "  try {"
-                /* The site keeps its session as a single JSON blob under this key; the
-                   bearer token is read from it so the request is made as the signed-in user. */
-                + "    const raw = localStorage.getItem('jubileeInspireAuth');"
-                + "    const s = raw ? JSON.parse(raw) : null;"
-                + "    const t = s && typeof s.accessToken === 'string' ? s.accessToken : null;"
-                + "    const r = await fetch('/backoffice/entitlements', {"
-                + "      cache: 'no-store', headers: t ? { authorization: 'Bearer ' + t } : {} });"
-                + "    if (!r.ok) return null;"
-                + "    return await r.text();"
-                + "  } catch (e) { return null; }"
-                + "})()");
-            // ExecuteScriptAsync hands back the script's result as JSON text, so it is decoded as
-            // a JSON string before parsing. Any exception here falls to the catch below.
-            var json = System.Text.Json.JsonSerializer.Deserialize<string>(page);
+            // a non-2xx status yields the defaults. It goes through the studio's bridge because
+            // ExecuteScriptAsync does not wait for a Promise; the reply is posted back as messages.
+            var reply = await ImageStudio.CallAsync(core, id => ImageStudio.FetchScript("/backoffice/entitlements", id));
 
-            RedBar!.Apply(Entitlements.Parse(json));
+            RedBar!.Apply(reply.Ok ? Entitlements.Parse(reply.Body) : new Entitlements());
         }
         catch
         {
