@@ -403,7 +403,7 @@ public partial class MainWindow : Window
         if (IsInternal(url)) core.Navigate(url);
     }
 
-    private static void OpenExternally(string url)
+    internal static void OpenExternally(string url)
     {
         if (!Uri.TryCreate(url, UriKind.Absolute, out var u)) return;
         // Only http and https are handed to the shell. A launch failure is ignored.
