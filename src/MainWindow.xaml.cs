@@ -447,11 +447,7 @@ public partial class MainWindow : Window
             var h = double.Parse(parts[3], inv);
 
             // Don't reopen off-screen if a monitor has been unplugged since.
-            var fits = w >= MinWidth && h >= MinHeight
-                && left + w > SystemParameters.VirtualScreenLeft
-                && top + h > SystemParameters.VirtualScreenTop
-                && left < SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth
-                && top < SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight;
+            var fits = WindowPlacement.Fits(this, left, top, w, h);
             if (fits)
             {
                 WindowStartupLocation = WindowStartupLocation.Manual;

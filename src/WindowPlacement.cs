@@ -29,6 +29,17 @@ internal static class WindowPlacement
         catch { return null; }
     }
 
+    /// <summary>
+    /// Whether the bounds meet the window's minimum size and overlap the virtual screen, so a
+    /// window doesn't reopen off-screen if a monitor has been unplugged since.
+    /// </summary>
+    public static bool Fits(Window w, double left, double top, double width, double height) =>
+        width >= w.MinWidth && height >= w.MinHeight
+        && left + width > SystemParameters.VirtualScreenLeft
+        && top + height > SystemParameters.VirtualScreenTop
+        && left < SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth
+        && top < SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight;
+
     /// <summary>Applies a captured placement; null or unreadable leaves the window as it is.</summary>
     public static void Restore(Window w, JsonObject? p)
     {
@@ -39,13 +50,7 @@ internal static class WindowPlacement
             var top = (double)p["top"]!;
             var width = (double)p["width"]!;
             var height = (double)p["height"]!;
-            // Don't reopen off-screen if a monitor has been unplugged since.
-            var fits = width >= w.MinWidth && height >= w.MinHeight
-                && left + width > SystemParameters.VirtualScreenLeft
-                && top + height > SystemParameters.VirtualScreenTop
-                && left < SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth
-                && top < SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight;
-            if (fits)
+            if (Fits(w, left, top, width, height))
             {
                 w.WindowStartupLocation = WindowStartupLocation.Manual;
                 w.Left = left; w.Top = top; w.Width = width; w.Height = height;
