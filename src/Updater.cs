@@ -98,7 +98,7 @@ internal static class Updater
             return;
         }
 
-        if (!UpdatePrompt.Ask(owner, "VelnoRel", latest.ToString(3), m.notes))
+        if (!UpdatePrompt.Ask(owner, "VelnoRel", latest.ToString(latest.Build < 0 ? 2 : 3), m.notes))
         {
             // "Later" leaves the bar's "Restart to update" chip, whose click asks again.
             (owner as MainWindow)?.RedBar.ShowUpdateReady(true);
