@@ -159,6 +159,8 @@ internal static class Updater
             // published value is trimmed.
             if (!string.Equals(actual, m.sha256.Trim().ToLowerInvariant(), StringComparison.Ordinal))
             {
+                // Closed first: Windows refuses to delete a file that is still open.
+                check.Dispose();
                 File.Delete(staged);
                 throw new InvalidOperationException(
                     "The downloaded file does not match the checksum the site published, so it was deleted rather than installed.");
