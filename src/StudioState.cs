@@ -8,7 +8,7 @@ namespace NorneVel;
 /// <summary>Everything the Image Studio remembers between runs, in %LocalAppData%.</summary>
 internal sealed class StudioState
 {
-    private static string File_ => Path.Combine(
+    private static string StateFile => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "VelnoRel", "ImageStudio", "studio-state.json");
 
@@ -21,11 +21,11 @@ internal sealed class StudioState
     {
         try
         {
-            var path = File_;
+            var path = StateFile;
             // No file yet is the normal first run and gives the defaults; any parse or read
             // failure below also yields defaults rather than an exception.
-            if (!System.IO.File.Exists(path)) return new StudioState();
-            if (JsonNode.Parse(System.IO.File.ReadAllText(path)) is not JsonObject o)
+            if (!File.Exists(path)) return new StudioState();
+            if (JsonNode.Parse(File.ReadAllText(path)) is not JsonObject o)
                 return new StudioState();
             var s = new StudioState
             {
@@ -46,7 +46,7 @@ internal sealed class StudioState
     {
         try
         {
-            var path = File_;
+            var path = StateFile;
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             var o = new JsonObject
             {
@@ -55,7 +55,7 @@ internal sealed class StudioState
                 ["logHeight"] = Math.Round(LogHeight),
                 ["tab"] = Tab,
             };
-            System.IO.File.WriteAllText(path,
+            File.WriteAllText(path,
                 o.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
         }
         catch { /* remembering is a courtesy, never a blocker */ }
