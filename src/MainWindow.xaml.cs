@@ -447,8 +447,7 @@ public partial class MainWindow : Window
             var h = double.Parse(parts[3], inv);
 
             // Don't reopen off-screen if a monitor has been unplugged since.
-            var fits = WindowPlacement.Fits(this, left, top, w, h);
-            if (fits)
+            if (WindowPlacement.Fits(this, left, top, w, h))
             {
                 WindowStartupLocation = WindowStartupLocation.Manual;
                 Left = left; Top = top; Width = w; Height = h;
@@ -464,7 +463,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(PlacementFile)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(PlacementFile)!);
             // When maximized or minimized, RestoreBounds holds the normal-state rectangle, so the
             // saved size is not the maximized one.
             var bounds = WindowState == WindowState.Normal
